@@ -1,0 +1,17 @@
+using Daltemex.Core.Monitoring;
+
+namespace Daltemex.Core.Privacy;
+
+public enum PrivacyVerdict
+{
+    /// <summary>
+    /// Allowed is 0, so default(PrivacyVerdict) reads as Allowed.
+    /// </summary>
+    Allowed,
+    OwnUi,
+    MonitoringOff,
+    AppNotAllowed,
+    Protected,
+    NotEditable,
+    Unsupported,
+}
