@@ -232,7 +232,7 @@ public sealed class DaltemexApiClient : IAiClient
             // Changes are always empty on this path.
             var result = new CoachResult(
                 detected, status2, suggestion, why, Array.Empty<CoachChange>(),
-                HeardText: speech ? heard ?? "" : null);
+                Transcript: speech ? heard ?? "" : null);
             return AiOutcome.Ok(result, latency, string.IsNullOrEmpty(model) ? null : model);
         }
         catch (System.Text.Json.JsonException)

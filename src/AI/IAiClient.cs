@@ -56,7 +56,7 @@ public interface IAiClient
 
     /// <summary>
     /// Sends finished speech audio as WAV to <c>/v1/correct/speech</c>. The heard
-    /// transcript comes back in <see cref="CoachResult.HeardText"/>.
+    /// transcript comes back in <see cref="CoachResult.Transcript"/>.
     /// </summary>
     Task<AiOutcome> GetSpeechSuggestionAsync(SpeechRequest request, CancellationToken cancellationToken);
 }

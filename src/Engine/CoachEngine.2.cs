@@ -4,8 +4,6 @@ using Daltemex.Core.Text;
 
 namespace Daltemex.Core.Engine;
 
-public enum CoachPhase { Inactive, Loading, Result, Error }
-
 public sealed record CoachViewState
 {
     public CoachPhase Phase { get; init; } = CoachPhase.Inactive;

@@ -15,3 +15,6 @@ public enum PrivacyVerdict
     NotEditable,
     Unsupported,
 }
+
+/// <summary>The shared policy's decision on a field: its verdict and a human-readable reason.</summary>
+public readonly record struct PrivacyDecision(PrivacyVerdict Verdict, string Reason);

@@ -26,3 +26,22 @@ public enum WritingTone
     /// <summary>Polished, for work and email.</summary>
     Professional,
 }
+
+/// <summary>
+/// The settings the engine and the API client read. Plain properties, so the shell can save and
+/// load them with System.Text.Json.
+/// </summary>
+public sealed class AppSettings
+{
+    public WritingTone Tone { get; set; } = WritingTone.Natural;
+    public string ExplanationLanguage { get; set; } = "English";
+    public string PracticeLanguage { get; set; } = "English";
+    public string ServerUrl { get; set; } = Daltemex.Core.AI.DaltemexApiClient.DefaultBaseUrl;
+    public string InstallId { get; set; } = Guid.NewGuid().ToString();
+    public int RequestTimeoutSeconds { get; set; } = 15;
+    public int MinRequestIntervalMs { get; set; } = 1500;
+    public int DebounceMs { get; set; } = 800;
+    /// <summary>In step with <see cref="Daltemex.Core.AI.DaltemexApiClient.MaxTextChars"/>.</summary>
+    public int MaxContextChars { get; set; } = Daltemex.Core.AI.DaltemexApiClient.MaxTextChars;
+    public bool AutoProcess { get; set; } = true;
+}

@@ -19,3 +19,19 @@ public enum DetectedLanguage
     /// <summary>Other language: text contains non-Latin/non-Vietnamese scripts (Korean, Japanese, Chinese, Arabic, ...) or extended diacritics.</summary>
     Other,
 }
+
+public static class DetectedLanguageExtensions
+{
+    /// <summary>
+    /// The server's detectedLanguage code, without regard to case: "en" or "en-US" is English,
+    /// "vi" Vietnamese, empty Unknown, any other code Other.
+    /// </summary>
+    public static DetectedLanguage FromCode(string code)
+    {
+        var primary = code.Trim().Split('-', '_')[0];
+        if (primary.Length == 0) return DetectedLanguage.Unknown;
+        if (primary.Equals("en", StringComparison.OrdinalIgnoreCase)) return DetectedLanguage.English;
+        if (primary.Equals("vi", StringComparison.OrdinalIgnoreCase)) return DetectedLanguage.Vietnamese;
+        return DetectedLanguage.Other;
+    }
+}
