@@ -102,8 +102,9 @@ public sealed class DaltemexApiClient : IAiClient
                 return new ConnectionCheckResult(false, $"The Daltemex server answered {(int)resp.StatusCode}.");
             using var doc = System.Text.Json.JsonDocument.Parse(
                 await resp.Content.ReadAsStringAsync(linked.Token).ConfigureAwait(false));
-            // Success only needs a schemaVersion property to exist; its value is not read.
-            return doc.RootElement.TryGetProperty("schemaVersion", out _)
+            // Success only needs a schemaVersion property on an object root; its value is not read.
+            return doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object
+                && doc.RootElement.TryGetProperty("schemaVersion", out _)
                 ? new ConnectionCheckResult(true, $"Connected to the Daltemex server ({ms:0} ms).")
                 : new ConnectionCheckResult(false, "Unexpected answer from the Daltemex server.");
         }
@@ -152,7 +153,15 @@ public sealed class DaltemexApiClient : IAiClient
             // to Timeout or Network.
             resp = await _http.SendAsync(msg, HttpCompletionOption.ResponseContentRead,
                 linked.Token).ConfigureAwait(false);
-            body = await resp.Content.ReadAsStringAsync(linked.Token).ConfigureAwait(false);
+            try
+            {
+                body = await resp.Content.ReadAsStringAsync(linked.Token).ConfigureAwait(false);
+            }
+            catch
+            {
+                resp.Dispose();
+                throw;
+            }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -171,8 +180,8 @@ public sealed class DaltemexApiClient : IAiClient
                 _time.GetElapsedTime(started));
         }
 
-        // resp is only assigned when both awaits succeed, so the failure returns above need no
-        // disposal.
+        // A failed body read disposes resp before it is rethrown, so the failure returns above
+        // leave nothing open.
         using (resp)
         {
             var latency = _time.GetElapsedTime(started);

@@ -22,6 +22,7 @@ public sealed class CoachEngine : IDisposable
     private readonly ResultCache _cache;
 
     private readonly object _gate = new();
+    private readonly object _publishGate = new(); // keeps events in the order the states were set
     private long _generation;
     private CancellationTokenSource? _cts;
 
@@ -527,29 +528,35 @@ public sealed class CoachEngine : IDisposable
     /// <summary>Publishes only if no newer request has superseded <paramref name="gen"/>.</summary>
     private bool PublishIfCurrent(long gen, CoachViewState state)
     {
-        lock (_gate)
+        lock (_publishGate)
         {
-            // A result is dropped when a newer generation exists or after Dispose. The false
-            // return lets the caller count it as StaleDropped.
-            if (gen != _generation || _disposed) return false;
-            _state = state;
+            lock (_gate)
+            {
+                // A result is dropped when a newer generation exists or after Dispose. The false
+                // return lets the caller count it as StaleDropped.
+                if (gen != _generation || _disposed) return false;
+                _state = state;
+            }
+            // The event is raised after _gate is released, so handler code never runs while that
+            // lock is held; _publishGate stops another thread's newer state being raised first.
+            StateChanged?.Invoke(state);
         }
-        // The event is raised after _gate is released, so handler code never runs while the lock
-        // is held.
-        StateChanged?.Invoke(state);
         return true;
     }
 
     private void Publish(CoachViewState state)
     {
-        lock (_gate)
+        lock (_publishGate)
         {
-            // Publish ignores the generation. It is used for results computed synchronously on the
-            // calling thread.
-            if (_disposed) return;
-            _state = state;
+            lock (_gate)
+            {
+                // Publish ignores the generation. It is used for results computed synchronously on
+                // the calling thread.
+                if (_disposed) return;
+                _state = state;
+            }
+            StateChanged?.Invoke(state);
         }
-        StateChanged?.Invoke(state);
     }
 
     private void CancelPendingLocked()
