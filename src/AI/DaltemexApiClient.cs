@@ -218,7 +218,7 @@ public sealed class DaltemexApiClient : IAiClient
                 Str(root, "detectedLanguage"));
 
             // The server's status mapped onto the shared classification vocabulary.
-            string? status2 = status switch
+            string? coachStatus = status switch
             {
                 "corrected" => CoachStatus.Corrected,
                 "translated" => CoachStatus.Translated,
@@ -229,18 +229,18 @@ public sealed class DaltemexApiClient : IAiClient
             // This order matters. A known status with an empty suggestion, or "unclear", becomes
             // Unclear. Only unknown statuses fall through to InvalidResponse. Note that the
             // server's "unchanged" becomes CoachStatus.Correct.
-            if (status == "unclear" || (status2 is not null && suggestion.Length == 0))
+            if (status == "unclear" || (coachStatus is not null && suggestion.Length == 0))
                 return AiOutcome.Fail(AiErrorKind.Unclear,
                     speech ? "Didn't catch that. Please try again."
                            : "Couldn't understand this text. Try writing a full sentence.",
                     latency);
-            if (status2 is null)
+            if (coachStatus is null)
                 return AiOutcome.Fail(AiErrorKind.InvalidResponse,
                     "Unexpected answer from the Daltemex server.", latency);
 
             // Changes are always empty on this path.
             var result = new CoachResult(
-                detected, status2, suggestion, why, Array.Empty<CoachChange>(),
+                detected, coachStatus, suggestion, why, Array.Empty<CoachChange>(),
                 Transcript: speech ? heard ?? "" : null);
             return AiOutcome.Ok(result, latency, string.IsNullOrEmpty(model) ? null : model);
         }

@@ -155,7 +155,6 @@ public sealed class CoachEngine : IDisposable
     public async Task ProcessSpeechAsync(byte[] wav, TimeSpan duration)
     {
         var settings = _settings();
-        CoachViewState baseState;
         long gen;
         CancellationToken token;
         lock (_gate)
@@ -168,7 +167,7 @@ public sealed class CoachEngine : IDisposable
             _cts = new CancellationTokenSource();
             token = _cts.Token;
         }
-        baseState = new CoachViewState { Tone = settings.Tone, Mode = CoachMode.Speaking, AppName = SpeakingSectionName };
+        var baseState = new CoachViewState { Tone = settings.Tone, Mode = CoachMode.Speaking, AppName = SpeakingSectionName };
 
         try
         {
@@ -297,8 +296,7 @@ public sealed class CoachEngine : IDisposable
 
         long gen;
         CancellationToken token;
-        CoachViewState lastShown, waiting;
-        CoachResult? cached;
+        CoachViewState lastShown;
 
         lock (_gate)
         {
@@ -349,10 +347,10 @@ public sealed class CoachEngine : IDisposable
 
         // A cache hit publishes immediately and skips the debounce, the rate limit and the
         // AutoProcess check.
-        if (_cache.TryGet(request.CacheKey, out cached))
+        if (_cache.TryGet(request.CacheKey, out var cached))
         {
             lock (_gate) _diag = _diag with { CacheHits = _diag.CacheHits + 1 };
-            Publish(ResultState(baseState, cached!, latency: null, fromCache: true));
+            Publish(ResultState(baseState, cached, latency: null, fromCache: true));
             return;
         }
 
@@ -363,7 +361,7 @@ public sealed class CoachEngine : IDisposable
         }
 
         // Keep showing the previous result with a subtle "checking" state.
-        waiting = baseState with {
+        var waiting = baseState with {
             Phase = CoachPhase.Waiting,
             StatusMessage = "Waiting for you to pause…",
             Suggestion = lastShown.Suggestion, Explanation = lastShown.Explanation,
