@@ -107,7 +107,7 @@ public sealed class CoachEngine : IDisposable
         // The key is built exactly as Process builds it from the same text and current settings,
         // so an identical later draft hits this entry. Changing settings that feed the key makes
         // it miss.
-        _cache.Set(request.CacheKey, new CoachResult(DetectedLanguage.English, "correct", src, "", Array.Empty<CoachChange>(), null));
+        _cache.Set(request.CacheKey, new CoachResult(DetectedLanguage.English, CoachStatus.Correct, src, "", Array.Empty<CoachChange>(), null));
     }
 
     // ------------------------------------------------------------------
@@ -491,8 +491,8 @@ public sealed class CoachEngine : IDisposable
     {
         // Only the status "translated" maps to Translation mode; every other status, including
         // unknown ones, maps to Grammar.
-        var mode = r.Status == "translated" ? CoachMode.Translation : CoachMode.Grammar;
-        var label = r.Status switch { "correct" => "Looks correct ✓", "corrected" => "Corrected", _ => "Translated" };
+        var mode = r.Status == CoachStatus.Translated ? CoachMode.Translation : CoachMode.Grammar;
+        var label = r.Status switch { CoachStatus.Correct => "Looks correct ✓", CoachStatus.Corrected => "Corrected", _ => "Translated" };
         if (fromCache) label += " · cached";
         else if (latency is { } l) label += $" · {l.TotalSeconds:0.0}s";
         return baseState with

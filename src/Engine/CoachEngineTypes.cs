@@ -49,7 +49,7 @@ public static class QuickReplace
         // These checks need no field read, so they run before the field text is normalized.
         if (state.Phase != CoachPhase.Result || string.IsNullOrEmpty(state.Suggestion) || state.SourceText is null)
             return new Decision(false, "Nothing to replace yet — wait for a suggestion");
-        if (state.ResultStatus == "correct")
+        if (state.ResultStatus == CoachStatus.Correct)
             return new Decision(false, "Already correct — nothing to replace");
         if (isTerminal)
             return new Decision(false, "Quick replace isn't available in terminals");
