@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Daltemex.Core.AI;
 
 namespace Daltemex.Core.Settings;
 
@@ -36,12 +37,12 @@ public sealed class AppSettings
     public WritingTone Tone { get; set; } = WritingTone.Natural;
     public string ExplanationLanguage { get; set; } = "English";
     public string PracticeLanguage { get; set; } = "English";
-    public string ServerUrl { get; set; } = Daltemex.Core.AI.DaltemexApiClient.DefaultBaseUrl;
+    public string ServerUrl { get; set; } = DaltemexApiClient.DefaultBaseUrl;
     public string InstallId { get; set; } = Guid.NewGuid().ToString();
     public int RequestTimeoutSeconds { get; set; } = 15;
     public int MinRequestIntervalMs { get; set; } = 1500;
     public int DebounceMs { get; set; } = 800;
-    /// <summary>In step with <see cref="Daltemex.Core.AI.DaltemexApiClient.MaxTextChars"/>.</summary>
-    public int MaxContextChars { get; set; } = Daltemex.Core.AI.DaltemexApiClient.MaxTextChars;
+    /// <summary>In step with <see cref="DaltemexApiClient.MaxTextChars"/>.</summary>
+    public int MaxContextChars { get; set; } = DaltemexApiClient.MaxTextChars;
     public bool AutoProcess { get; set; } = true;
 }
