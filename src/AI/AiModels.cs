@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using Daltemex.Core.Settings;
 using Daltemex.Core.Text;
 

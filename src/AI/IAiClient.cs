@@ -1,6 +1,3 @@
-using Daltemex.Core.Engine;
-using Daltemex.Core.Settings;
-
 namespace Daltemex.Core.AI;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using Daltemex.Core.Monitoring;
-
 namespace Daltemex.Core.Privacy;
 
 public enum PrivacyVerdict
